@@ -58,3 +58,5 @@ internal sealed class AzMessage : AzDialog
                            AzKind kind = AzKind.Question) =>
         Show(owner, title, text, kind, yes, no) == 0;
 }
+
+internal enum AzKind { Info, Question, Warning, Error, Success }

@@ -39,6 +39,71 @@ internal sealed class GameSettingsForm : AzDialog
     public bool ForgetRequested { get; private set; }
     private bool _syncing;
 
+    /// <param name="path">The ini to edit: the game's own, or an account's copy.</param>
+    /// <param name="defaultContent">What the ini holds when the file doesn't exist yet.</param>
+    /// <param name="accountName">Set for an account's copy, which also offers Forget.</param>
+    public GameSettingsForm(string path, string defaultContent, string? accountName)
+        : base(accountName == null ? "Game settings" : "Game settings - " + accountName, Theme.GSliders, Theme.Sky, width: 440)
+    {
+        _path = path;
+        int w = ClientSize.Width - Pad * 2, y = HeaderH + 4;
+
+        Section("Resolution", ref y);
+        _preset = new ComboBox
+        {
+            DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Theme.Bg3, ForeColor = Theme.Text,
+            Font = Theme.Px(13), Bounds = new Rectangle(Pad, y, w, 28), MaxDropDownItems = 12,
+        };
+        _preset.Items.AddRange(Presets.Select(p => (object)p.label).ToArray());
+        _preset.Items.Add("Custom");
+        Controls.Add(_preset);
+        y += 38;
+        NumericUpDown SizeBox(int x, int min, int max) => new()
+        {
+            Minimum = min, Maximum = max, BackColor = Theme.Bg3, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle,
+            Font = Theme.Px(13), Bounds = new Rectangle(x, y, 90, 26),
+        };
+        Controls.Add(Small("Width", Pad, y + 5));
+        Controls.Add(_width = SizeBox(Pad + 52, MinWidth, MaxWidth));
+        Controls.Add(Small("Height", Pad + 170, y + 5));
+        Controls.Add(_height = SizeBox(Pad + 222, MinHeight, MaxHeight));
+        y += 42;
+
+        Section("Display", ref y);
+        AzToggle Toggle(string text, ref int top)
+        {
+            var toggle = new AzToggle { Text = text, Bounds = new Rectangle(Pad, top, w, 30) };
+            Controls.Add(toggle);
+            top += 34;
+            return toggle;
+        }
+        _backgrounds = Toggle("Show map backgrounds", ref y);
+        _simpleDamage = Toggle("Simple damage numbers", ref y);
+        _borderless = Toggle("Borderless full screen", ref y);
+        y += 8;
+
+        int x = Pad;
+        void Link(string text, Color color, EventHandler click)
+        {
+            var link = new TextLink { Text = text, Font = Theme.Px(12.5f), ForeColor = color, Location = new Point(x, y) };
+            link.Click += click;
+            Controls.Add(link);
+            x += link.PreferredWidth + 14;
+        }
+        Link("Open in Notepad", Theme.Sky, NotepadClicked);
+        Link("Reset to defaults", Theme.Sky, ResetClicked);
+        if (accountName != null) Link("Forget this account", Theme.Red, ForgetClicked);
+        y += 24;
+
+        var buttons = AddButtons(y, "Save", "Cancel");
+        buttons[0].Click += SaveClicked;
+        buttons[1].Click += CancelClicked;
+        _preset.SelectedIndexChanged += PresetSelected;
+        _width.ValueChanged += WidthChanged;
+        _height.ValueChanged += HeightChanged;
+        LoadValues(defaultContent);
+    }
+
     private void LoadValues(string defaultContent)
     {
         // With no ini, the defaults are parsed the same way; Get trims, so a '\r' left by

@@ -536,7 +536,7 @@ public sealed class MainForm : Form
         string hash;
         try
         {
-            await using var stream = File.OpenRead(newExePath);
+            using var stream = File.OpenRead(newExePath);
             using var sha256 = SHA256.Create();
             hash = Convert.ToHexString(await sha256.ComputeHashAsync(stream, _lifetimeCts.Token)).ToLowerInvariant();
         }
@@ -1254,7 +1254,7 @@ public sealed class MainForm : Form
         // Entries are ordered by publish time, then by Id, both newest first. Events and news
         // share one order.
         var combined = _events.Select<NewsItem, (NewsItem item, bool evt)>(n => (n, true))
-            .Concat(_news.Select(n => (n, false)))
+            .Concat(_news.Select<NewsItem, (NewsItem item, bool evt)>(n => (n, false)))
             .OrderByDescending(x => x.item.Published).ThenByDescending(x => x.item.Id).ToList();
         var banner = new List<BannerItem>();
         foreach (var (n, evt) in combined.Take(3))
@@ -1386,7 +1386,7 @@ public sealed class MainForm : Form
             _tbState = tbState; _tbStep = tbStep;
             TaskbarProgress.Set(Handle,
                 error ? TaskbarProgress.State.Error :
-                busy ? TaskbarProgress.State.Normal : TaskbarProgress.State.NoProgress,
+                busy ? TaskbarProgress.State.Normal : TaskbarProgress.State.None,
                 fraction);
         }
     }

@@ -132,4 +132,26 @@ internal static class SafeDns
         }
         catch { return null; } // resolver blocked or down, try the next one
     }
+
+    /// <summary>
+    /// A request to our own domain that fails is sent once more on the backup domain, when one is
+    /// set. Every other request passes straight through.
+    /// </summary>
+    private sealed class DomainFallbackHandler(HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var uri = request.RequestUri!;
+            if (BackupDomain.Length == 0 || !IsUnder(uri.Host, OwnDomain)) return await base.SendAsync(request, ct).ConfigureAwait(false);
+            try { return await base.SendAsync(request, ct).ConfigureAwait(false); }
+            catch (HttpRequestException) when (!ct.IsCancellationRequested)
+            {
+                // Subdomains keep their prefix: files.fensaro.example moves to files.<backup>.
+                var host = uri.Host[..^OwnDomain.Length] + BackupDomain;
+                var retry = new HttpRequestMessage(request.Method, new UriBuilder(uri) { Host = host }.Uri) { Content = request.Content };
+                foreach (var header in request.Headers) retry.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                return await base.SendAsync(retry, ct).ConfigureAwait(false);
+            }
+        }
+    }
 }
