@@ -58,7 +58,7 @@ class Site(BaseHTTPRequestHandler):
 
     def log_message(self, fmt, *args):
         with LOCK, open(os.path.join(self.data, "site.log"), "a") as log:
-            log.write(time.strftime("%H:%M:%S ") + (fmt % args) + " " + self.headers.get("Range", "") + "\n")
+            log.write(time.strftime("%H:%M:%S ") + (fmt % args) + " " + self.headers.get("Range", "") + getattr(self, "note", "") + "\n")
 
     def send(self, status, body, ctype="application/json", headers=()):
         if not isinstance(body, bytes):
@@ -193,6 +193,7 @@ class Site(BaseHTTPRequestHandler):
             return self.send(200, {"ok": True})
         if path == "/sources/public/api-launcher-auth.php":
             form = {k: v[0] for k, v in urllib.parse.parse_qs(body.decode(), keep_blank_values=True).items()}
+            self.note = "action=" + form.get("action", "")
             return self.send(200, self.auth(form))
         self.send(404, "not found", "text/plain")
 
