@@ -14,8 +14,7 @@ public sealed class StubSite : IDisposable
 
     internal StubSite(string arguments)
     {
-        var top = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(top, "stubs", "site", "site.py"))) top = Path.GetDirectoryName(top.TrimEnd('/'))!;
+        var top = TestEnv.Top;
         foreach (var file in Directory.GetFiles(Path.Combine(top, "stubs", "site", "data"), "*", SearchOption.AllDirectories))
         {
             var copy = Path.Combine(Data, file.Substring(Path.Combine(top, "stubs", "site", "data").Length + 1));

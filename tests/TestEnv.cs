@@ -10,11 +10,32 @@ internal static class TestEnv
     /// go to a folder of this run, never the user's own.
     /// </summary>
     [ModuleInitializer]
-    internal static void Isolate() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewFolder());
+    internal static void Isolate()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", NewFolder());
+        // Awaits in the launcher's code resume on the test's own context, as no message loop runs here.
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+    }
+
+    /// <summary>The repository's top folder.</summary>
+    public static readonly string Top = FindTop(AppContext.BaseDirectory);
+
+    private static string FindTop(string dir) => File.Exists(Path.Combine(dir, "stubs", "site", "site.py")) ? dir : FindTop(Path.GetDirectoryName(dir.TrimEnd('/'))!);
+
+    /// <summary>Builds the game stand-in as MSK.exe in <paramref name="folder"/>.</summary>
+    public static void BuildGame(string folder)
+    {
+        using var cc = System.Diagnostics.Process.Start("cc", $"-o \"{folder}/MSK.exe\" \"{Top}/stubs/game/msk.c\"")!;
+        cc.WaitForExit();
+        Assert.Equal(0, cc.ExitCode);
+    }
 
     public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fensaro-tests", Guid.NewGuid().ToString("N"))).FullName;
 
     /// <summary>A click as the control itself raises it.</summary>
-    public static void Click(Control control) =>
-        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(control, [EventArgs.Empty]);
+    public static void Click(Control control) => Call(control, typeof(Control), "OnClick", EventArgs.Empty);
+
+    /// <summary>A private member of the launcher, called as the program itself calls it.</summary>
+    public static object? Call(object target, Type type, string method, params object?[] args) =>
+        type.GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, args);
 }
