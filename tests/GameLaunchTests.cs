@@ -1,5 +1,6 @@
 namespace CylaRen.Tests;
 
+[Collection("launcher folder")]
 public class GameLaunchTests
 {
     [Fact]

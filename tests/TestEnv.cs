@@ -38,4 +38,38 @@ internal static class TestEnv
     /// <summary>A private member of the launcher, called as the program itself calls it.</summary>
     public static object? Call(object target, Type type, string method, params object?[] args) =>
         type.GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(target, args);
+
+    /// <summary>
+    /// Runs <paramref name="act"/> on the launcher's dialog once its modal loop shows it, so a test
+    /// can read it and click a button as a person would.
+    /// </summary>
+    public static void WhenDialogShows(Action<AzDialog> act)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<AzDialog>().FirstOrDefault(f => f.Visible) is not { } dialog) return;
+            timer.Dispose();
+            act(dialog);
+        };
+        timer.Start();
+    }
+
+    public static void ClickButton(Control form, string text) => Click(form.Controls.OfType<AzButton>().First(b => b.Text == text));
+
+    public static void Paint(Control control)
+    {
+        using var bitmap = new Bitmap(control.Width, control.Height);
+        using var g = Graphics.FromImage(bitmap);
+        Call(control, typeof(Control), "OnPaint", new PaintEventArgs(g, control.ClientRectangle));
+    }
+
+    /// <summary>A left click at (x, y), through the same mouse events a real click raises.</summary>
+    public static void ClickAt(Control control, int x, int y)
+    {
+        Paint(control);
+        var e = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
+        Call(control, typeof(Control), "OnMouseMove", e);
+        Call(control, typeof(Control), "OnMouseUp", e);
+    }
 }
