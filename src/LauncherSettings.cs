@@ -212,6 +212,8 @@ internal sealed class LauncherSettings
                    $"StatusEndpoint={StatusEndpoint}\n" +
                    $"RegisterSessionEndpoint={RegisterSessionEndpoint}\n" +
                    $"VersionEndpoint={VersionEndpoint}\n" +
+                   $"NewsEndpoint={NewsEndpoint}\n" +
+                   $"AuthEndpoint={AuthEndpoint}\n" +
                    $"ManifestUrl={ManifestUrl}\n" +
                    $"FilesUrl={FilesUrl}\n" +
                    $"DirectFilesUrl={DirectFilesUrl}\n" +

@@ -29,7 +29,7 @@ public class LauncherSettingsTests
     [Fact]
     public void AValueNamingAnOldHostIsDroppedAndTheFileRewrittenKeepingTheOldOne()
     {
-        const string old = "[Server]\nBaseUrl=http://legacy-one.example/\nGameExe=Other.exe\nVoteUrl=http://203.0.113.11/vote";
+        const string old = "[Server]\nBaseUrl=http://legacy-one.example/\nAuthEndpoint=auth.php\nGameExe=Other.exe\nVoteUrl=http://203.0.113.11/vote";
         File.WriteAllText(Ini, old);
 
         var s = LauncherSettings.Load();
@@ -38,6 +38,7 @@ public class LauncherSettingsTests
         Assert.Equal("Other.exe", s.GameExe);
         Assert.Equal(old, File.ReadAllText(Ini + ".old"));
         Assert.Contains("GameExe=Other.exe", File.ReadAllText(Ini));
+        Assert.Equal("https://fensaro.com/auth.php", LauncherSettings.Load().AuthUrl);
         Assert.DoesNotContain("legacy-one", File.ReadAllText(Ini));
         File.Delete(Ini);
         File.Delete(Ini + ".old");
