@@ -142,9 +142,8 @@ internal static class SafeDns
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
             var uri = request.RequestUri!;
-            if (BackupDomain.Length == 0 || !IsUnder(uri.Host, OwnDomain)) return await base.SendAsync(request, ct).ConfigureAwait(false);
             try { return await base.SendAsync(request, ct).ConfigureAwait(false); }
-            catch (HttpRequestException) when (!ct.IsCancellationRequested)
+            catch (HttpRequestException) when (!ct.IsCancellationRequested && BackupDomain.Length > 0 && IsUnder(uri.Host, OwnDomain))
             {
                 // Subdomains keep their prefix: files.fensaro.example moves to files.<backup>.
                 var host = uri.Host[..^OwnDomain.Length] + BackupDomain;
