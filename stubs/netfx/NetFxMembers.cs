@@ -9,7 +9,7 @@ using System.Security.Cryptography;
 namespace System.Windows.Forms
 {
     /// <summary>.NET's DPI modes; .NET Framework sets the DPI mode in the app config instead.</summary>
-    public enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+    public enum HighDpiMode { SystemAware = 1, PerMonitorV2 = 3 }
 
     internal static class ApplicationMembers
     {

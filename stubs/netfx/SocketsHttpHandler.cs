@@ -10,14 +10,9 @@ namespace System.Net.Http;
 
 public sealed class SocketsHttpConnectionContext
 {
-    internal SocketsHttpConnectionContext(DnsEndPoint endPoint, HttpRequestMessage request)
-    {
-        DnsEndPoint = endPoint;
-        InitialRequestMessage = request;
-    }
+    internal SocketsHttpConnectionContext(DnsEndPoint endPoint) => DnsEndPoint = endPoint;
 
     public DnsEndPoint DnsEndPoint { get; }
-    public HttpRequestMessage InitialRequestMessage { get; }
 }
 
 public sealed class SocketsHttpHandler : HttpMessageHandler
@@ -48,7 +43,7 @@ public sealed class SocketsHttpHandler : HttpMessageHandler
     private async Task<HttpResponseMessage> SendOnceAsync(HttpRequestMessage request, CancellationToken ct)
     {
         var uri = request.RequestUri!;
-        var stream = await ConnectAsync(uri, request, ct).ConfigureAwait(false);
+        var stream = await ConnectAsync(uri, ct).ConfigureAwait(false);
         try
         {
             using (ct.Register(stream.Dispose))
@@ -123,10 +118,10 @@ public sealed class SocketsHttpHandler : HttpMessageHandler
         return response;
     }
 
-    private async Task<Stream> ConnectAsync(Uri uri, HttpRequestMessage request, CancellationToken ct)
+    private async Task<Stream> ConnectAsync(Uri uri, CancellationToken ct)
     {
         if (ConnectCallback != null)
-            return await ConnectCallback(new SocketsHttpConnectionContext(new DnsEndPoint(uri.IdnHost, uri.Port), request), ct).ConfigureAwait(false);
+            return await ConnectCallback(new SocketsHttpConnectionContext(new DnsEndPoint(uri.IdnHost, uri.Port)), ct).ConfigureAwait(false);
         var tcp = new TcpClient();
         try
         {

@@ -19,7 +19,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 CHUNK = 4 << 20
 LOCK = threading.Lock()
-SESSIONS, HASHES, CUT_DONE = [], {}, set()
+SESSIONS, CUT_DONE = [], set()
 HASH_CACHE = {}
 
 
@@ -70,8 +70,7 @@ class Site(BaseHTTPRequestHandler):
         for name, value in headers:
             self.send_header(name, value)
         self.end_headers()
-        if self.command != "HEAD":
-            self.wfile.write(body)
+        self.wfile.write(body)
 
     def path_in(self, folder, rel):
         root = os.path.realpath(os.path.join(self.data, folder))
@@ -132,8 +131,6 @@ class Site(BaseHTTPRequestHandler):
             return self.file(self.path_in("update", path[len("/launcher/update/"):]))
         self.send(404, "not found", "text/plain")
 
-    do_HEAD = do_GET
-
     def version(self):
         folder = os.path.join(self.data, "update")
         exes = [n for n in sorted(os.listdir(folder)) if n.endswith(".exe")] if os.path.isdir(folder) else []
@@ -164,8 +161,6 @@ class Site(BaseHTTPRequestHandler):
             self.send_header("Content-Range", f"bytes {start}-{end}/{size}")
         self.send_header("Connection", "close")
         self.end_headers()
-        if self.command == "HEAD":
-            return
         with LOCK:
             cut = self.cut_after and full not in CUT_DONE
             CUT_DONE.add(full)
@@ -217,9 +212,7 @@ class Site(BaseHTTPRequestHandler):
             elif form.get("key") not in keys:
                 return {"ok": False, "stale": True, "message": "This saved login was removed. Add the account again."}
             elif action == "login":
-                token = secrets.token_hex(16)
-                HASHES[token] = keys[form["key"]]["name"]
-                return {"ok": True, "user": HASHES[token], "hash": token}
+                return {"ok": True, "user": keys[form["key"]]["name"], "hash": secrets.token_hex(16)}
             elif action == "weblogin":
                 return {"ok": True, "token": secrets.token_hex(16)}
             elif action == "forget":

@@ -3,19 +3,18 @@
 // query reads no records, and CrashInfo.Find finds nothing, as on a PC whose log has no crash.
 namespace System.Diagnostics.Eventing.Reader;
 
-public enum PathType { LogName = 1, FilePath = 2 }
+public enum PathType { LogName = 1 }
 
-public class EventLogQuery(string path, PathType pathType, string query)
+public class EventLogQuery
 {
-    public string Path { get; } = path;
-    public PathType PathType { get; } = pathType;
-    public string Query { get; } = query;
+    public EventLogQuery(string path, PathType pathType, string query) { }
+
     public bool ReverseDirection { get; set; }
 }
 
-public class EventLogReader(EventLogQuery query) : IDisposable
+public class EventLogReader : IDisposable
 {
-    public EventLogQuery Query { get; } = query;
+    public EventLogReader(EventLogQuery query) { }
 
     public EventRecord? ReadEvent() => null;
 
