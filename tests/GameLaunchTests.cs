@@ -1,6 +1,5 @@
 namespace CylaRen.Tests;
 
-[Collection("launcher folder")]
 public class GameLaunchTests
 {
     [Fact]

@@ -1,10 +1,5 @@
 namespace CylaRen.Tests;
 
-/// <summary>Tests that use LauncherConfig.ini beside the launcher, one at a time.</summary>
-[CollectionDefinition("launcher folder", DisableParallelization = true)]
-public class LauncherFolder;
-
-[Collection("launcher folder")]
 public class LauncherSettingsTests
 {
     private static readonly string Ini = Path.Combine(AppContext.BaseDirectory, "LauncherConfig.ini");

@@ -1,6 +1,9 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
+// The tests share the launcher's folder, one set of open forms and one X display: they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CylaRen.Tests;
 
 internal static class TestEnv
@@ -50,7 +53,8 @@ internal static class TestEnv
         {
             if (Application.OpenForms.OfType<AzDialog>().FirstOrDefault(f => f.Visible) is not { } dialog) return;
             timer.Dispose();
-            act(dialog);
+            // A failing step closes the dialog, so the test fails on its assertions instead of hanging.
+            try { act(dialog); } catch { dialog.Close(); }
         };
         timer.Start();
     }
