@@ -71,13 +71,12 @@ public sealed class SocketsHttpHandler : HttpMessageHandler
                 await stream.FlushAsync(ct).ConfigureAwait(false);
 
                 var reader = new ResponseStream(stream);
-                string status;
                 // Interim 1xx answers are skipped up to the final status line.
-                do
+                while (true)
                 {
-                    status = await reader.ReadLineAsync(ct).ConfigureAwait(false) ?? throw new HttpRequestException("The server closed the connection without an answer.");
+                    var status = await reader.ReadLineAsync(ct).ConfigureAwait(false) ?? throw new HttpRequestException("The server closed the connection without an answer.");
                     var parts = status.Split(' ');
-                    if (parts.Length < 2 || !parts[0].StartsWith("HTTP/") || !int.TryParse(parts[1], out _))
+                    if (parts.Length < 2 || !parts[0].StartsWith("HTTP/") || !int.TryParse(parts[1], out int code))
                         throw new HttpRequestException("Not an HTTP answer: " + status);
                     var headers = new List<KeyValuePair<string, string>>();
                     for (string? line; !string.IsNullOrEmpty(line = await reader.ReadLineAsync(ct).ConfigureAwait(false));)
@@ -85,10 +84,9 @@ public sealed class SocketsHttpHandler : HttpMessageHandler
                         int colon = line!.IndexOf(':');
                         if (colon > 0) headers.Add(new(line[..colon].Trim(), line[(colon + 1)..].Trim()));
                     }
-                    int code = int.Parse(parts[1]);
                     if (code < 200) continue;
                     return Answer(request, reader, code, parts.Length > 2 ? string.Join(" ", parts.Skip(2)) : "", headers);
-                } while (true);
+                }
             }
         }
         catch (Exception e)

@@ -23,20 +23,6 @@ SESSIONS, CUT_DONE = [], set()
 HASH_CACHE = {}
 
 
-def sha256_file(path, start=0, length=None):
-    h = hashlib.sha256()
-    with open(path, "rb") as f:
-        f.seek(start)
-        left = os.path.getsize(path) - start if length is None else length
-        while left > 0:
-            block = f.read(min(1 << 20, left))
-            if not block:
-                break
-            h.update(block)
-            left -= len(block)
-    return h.hexdigest()
-
-
 def file_hashes(path):
     """(sha256, chunk hashes) of a file, kept while its size and time stay the same."""
     st = os.stat(path)
@@ -44,8 +30,12 @@ def file_hashes(path):
     with LOCK:
         if key in HASH_CACHE:
             return HASH_CACHE[key]
-    chunks = [sha256_file(path, i, min(CHUNK, st.st_size - i))[:32] for i in range(0, st.st_size, CHUNK)]
-    value = (sha256_file(path), chunks)
+    whole, chunks = hashlib.sha256(), []
+    with open(path, "rb") as f:
+        while block := f.read(CHUNK):
+            whole.update(block)
+            chunks.append(hashlib.sha256(block).hexdigest()[:32])
+    value = (whole.hexdigest(), chunks)
     with LOCK:
         HASH_CACHE[key] = value
     return value
