@@ -56,6 +56,8 @@ internal sealed class AddAccountForm : AzDialog
 
     private async Task SubmitAsync()
     {
+        // The Enter handlers reach here too, so a request in flight blocks them like the button.
+        if (!_save.Enabled) return;
         string user = _user.Text.Trim();
         // The username is trimmed; the password is sent exactly as typed, spaces included.
         if (user.Length == 0 || _pass.Text.Length == 0)

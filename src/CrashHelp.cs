@@ -103,7 +103,9 @@ internal static class CrashHelp
         // The game also loads core DLLs on its own with LoadLibrary instead of importing them -so a missing one never crashes the loader but still closes the game before the window appears
         foreach (var core in new[] { "Gr2D_DX9.dll", "d3dx9_31.dll", "Sound_DX8.dll", "ResMan.dll", "PCOM.dll", "NameSpace.dll", "Shape2D.dll", "Canvas.dll", "ZLZ.dll" })
         {
-            var path = Path.Combine(gameRoot, core);
+            // Looked up as Windows would load it: d3dx9_31.dll comes with the DirectX runtime and
+            // lives in the system folder, not the game folder.
+            var path = Resolve(core, gameRoot, sysDir, winDir) ?? Path.Combine(gameRoot, core);
             // seen.Add skips files the scan above already read. These DLLs are scanned one level
             // deep only.
             if (!File.Exists(path)) missing.Add(core);

@@ -254,9 +254,14 @@ internal sealed class GameSettingsForm : AzDialog
 
     private void ResetClicked(object? sender, EventArgs e)
     {
-        // This deletes the whole ini, including keys this form never touches; a failed delete is
-        // ignored and the dialog still closes as OK.
-        try { if (File.Exists(_path)) File.Delete(_path); } catch { }
+        // This deletes the whole ini, including keys this form never touches; a failed delete
+        // shows its error and leaves the dialog open.
+        try { if (File.Exists(_path)) File.Delete(_path); }
+        catch (Exception ex)
+        {
+            AzMessage.Show(this, "Couldn't reset", $"Couldn't delete {Path.GetFileName(_path)}:\n\n{ex.Message}", AzKind.Error);
+            return;
+        }
         DialogResult = DialogResult.OK;
         Close();
     }

@@ -51,14 +51,16 @@ internal static class InstallFolder
     /// </summary>
     public static string Gb(long bytes) => $"{bytes / 1024d / 1024 / 1024:0.0} GB";
 
-    // first ready fixed drive with room, C: first, then by letter - drives that already hold our launcher win
+    // drives that already hold our launcher first (they win), then the first ready fixed drive with room, C: first, then by letter
     public static string? PickTarget(long need, string currentRoot)
     {
         string cur = Path.GetFullPath(currentRoot).TrimEnd('\\');
         var drives = DriveInfo.GetDrives()
             .Where(d => { try { return d.DriveType == DriveType.Fixed && d.IsReady; } catch { return false; } });
-        // The sort key is 0 for C, so C: comes first and the rest follow by drive name.
-        foreach (var d in drives.OrderBy(d => !d.Name.StartsWith("C", StringComparison.OrdinalIgnoreCase) ? 1 : 0).ThenBy(d => d.Name))
+        // Drives that already hold the launcher come first. Then the sort key is 0 for C, so C: comes
+        // next and the rest follow by drive name.
+        foreach (var d in drives.OrderBy(d => File.Exists(Path.Combine(d.RootDirectory.FullName, "FensaRo", "FensaRo Launcher.exe")) ? 0 : 1)
+                     .ThenBy(d => !d.Name.StartsWith("C", StringComparison.OrdinalIgnoreCase) ? 1 : 0).ThenBy(d => d.Name))
         {
             var path = Path.Combine(d.RootDirectory.FullName, "FensaRo");
             if (string.Equals(path, cur, StringComparison.OrdinalIgnoreCase)) continue;

@@ -58,6 +58,9 @@ internal static class LauncherUpdater
         //   6) self-delete
         var script =
             "@echo off\n" +
+            // The file is written as UTF-8; cmd reads the lines after this one in that code page,
+            // so paths with non-English characters stay intact.
+            "chcp 65001 >nul\n" +
             "setlocal enabledelayedexpansion\n" +
             $"set \"PID={pid}\"\n" +
             $"set \"OLDEXE={oldExePath}\"\n" +

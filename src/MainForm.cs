@@ -58,8 +58,9 @@ public sealed class MainForm : Form
             if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
             Activate();
             BringToFront();
-            // Bringing the window back re-enables Play unless a first install is still running.
-            if (!_installing) SetPlayEnabled(true);
+            // Bringing the window back re-enables Play only in the ready state: not while a check,
+            // a repair or an update runs, nor after one failed.
+            if (_newsMode) SetPlayEnabled(true);
             return;
         }
         base.WndProc(ref m);
@@ -1703,6 +1704,8 @@ public sealed class MainForm : Form
                     _ = RunVerificationAsync();
                     return true;
                 }
+                SetPlayEnabled(true); // help declined: the launcher stays open and usable
+                return true;
             }
             else if (gone && !IsDisposed)
             {

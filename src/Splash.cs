@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 internal static class Splash
 {
     private static nint _hwnd;
+    private static int _closeRequested;
     /// <summary>
     /// Held in a field so the delegate stays reachable. Native code keeps only a function pointer,
     /// and a collected delegate would break message dispatch.
@@ -37,10 +38,11 @@ internal static class Splash
 
     /// <summary>
     /// Posts rather than destroying directly, because only the creating thread may destroy a
-    /// window. This is a no-op while _hwnd is zero, including before creation.
+    /// window. Before creation the request is kept, and the window closes itself once it exists.
     /// </summary>
     public static void Close()
     {
+        Interlocked.Exchange(ref _closeRequested, 1);
         if (_hwnd != nint.Zero)
         {
             PostMessageW(_hwnd, 0x0010, nint.Zero, nint.Zero); // WM_CLOSE
@@ -82,6 +84,8 @@ internal static class Splash
 
         // Round the window, then pump messages until closed.
         SetWindowRgn(_hwnd, CreateRoundRectRgn(0, 0, w + 1, h + 1, 24, 24), true);
+        // Close ran while the window was still being created: it saw no window to post to.
+        if (Volatile.Read(ref _closeRequested) != 0) PostMessageW(_hwnd, 0x0010, nint.Zero, nint.Zero); // WM_CLOSE
         // GetMessage returns 0 on WM_QUIT and -1 on error; both end the loop and the thread.
         while (GetMessageW(out var msg, nint.Zero, 0, 0) > 0)
         {

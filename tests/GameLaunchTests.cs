@@ -37,6 +37,38 @@ public class GameLaunchTests
     }
 
     [Fact]
+    public void BringingTheLauncherBackEnablesPlayOnlyInTheReadyState()
+    {
+        var ini = Path.Combine(AppContext.BaseDirectory, "LauncherConfig.ini");
+        try
+        {
+            File.WriteAllText(ini, "[Server]\nBaseUrl=http://127.0.0.1:1");
+            using var form = new MainForm();
+            object? Field(string name) => typeof(MainForm).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(form);
+            bool PlayEnabledAfterShowMe()
+            {
+                TestEnv.Call(form, typeof(MainForm), "WndProc", Message.Create(nint.Zero, (int)MainForm.ShowMeMessage, nint.Zero, nint.Zero));
+                return (bool)Field("_filesVerified")!;
+            }
+
+            // The start's check can't reach the server; its UI updates arrive through this thread's messages.
+            form.Show();
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (((Label)Field("_verifyTitle")!).Text != "Can't reach the server." || clock.ElapsedMilliseconds < 1000) Application.DoEvents();
+            Assert.False(PlayEnabledAfterShowMe());
+
+            // Ready, then Play pressed: the launcher brought back offers Play again.
+            TestEnv.Call(form, typeof(MainForm), "SetNewsMode", true, "✔ Ready to play!");
+            TestEnv.Call(form, typeof(MainForm), "SetPlayEnabled", false);
+            Assert.True(PlayEnabledAfterShowMe());
+        }
+        finally
+        {
+            File.Delete(ini);
+        }
+    }
+
+    [Fact]
     public void AnEarlyExitOnTheStandInsFolderFindsNoCrashRecordAndNamesTheMissingCoreFiles()
     {
         var root = TestEnv.NewFolder();
