@@ -105,10 +105,10 @@ internal static class CrashHelp
         {
             // Looked up as Windows would load it: d3dx9_31.dll comes with the DirectX runtime and
             // lives in the system folder, not the game folder.
-            var path = Resolve(core, gameRoot, sysDir, winDir) ?? Path.Combine(gameRoot, core);
+            var path = Resolve(core, gameRoot, sysDir, winDir);
             // seen.Add skips files the scan above already read. These DLLs are scanned one level
             // deep only.
-            if (!File.Exists(path)) missing.Add(core);
+            if (path == null) missing.Add(core);
             else if (seen.Add(path))
                 foreach (var imp in Imports(path))
                     if (!imp.StartsWith("api-ms-", StringComparison.OrdinalIgnoreCase) && Resolve(imp, gameRoot, sysDir, winDir) == null) missing.Add(imp);

@@ -54,7 +54,9 @@ public class GameLaunchTests
             // The start's check can't reach the server; its UI updates arrive through this thread's messages.
             form.Show();
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (((Label)Field("_verifyTitle")!).Text != "Can't reach the server." || clock.ElapsedMilliseconds < 1000) Application.DoEvents();
+            var title = (Label)Field("_verifyTitle")!;
+            while ((title.Text != "Can't reach the server." && clock.ElapsedMilliseconds < 30000) || clock.ElapsedMilliseconds < 1000) Application.DoEvents();
+            Assert.Equal("Can't reach the server.", title.Text);
             Assert.False(PlayEnabledAfterShowMe());
 
             // Ready, then Play pressed: the launcher brought back offers Play again.
