@@ -60,7 +60,7 @@ public sealed class MainForm : Form
             BringToFront();
             // Bringing the window back re-enables Play only in the ready state: not while a check,
             // a repair or an update runs, nor after one failed.
-            if (_newsMode) SetPlayEnabled(true);
+            if (_readyMode) SetPlayEnabled(true);
             return;
         }
         base.WndProc(ref m);
@@ -101,7 +101,7 @@ public sealed class MainForm : Form
     private AccountList _accountList = null!;
     private bool _playAllRunning, _playAllStop;
     private bool _feedsLoaded;
-    private bool _newsMode;
+    private bool _readyMode;
     private readonly Image _logo = LoadEmbedded("logo.png");
     private bool _reopenedByUser;
     private long _reusedBytes;
@@ -162,7 +162,7 @@ public sealed class MainForm : Form
             // empty, so the pre-launch check is skipped too.
             if (!_settings.AutoUpdate)
             {
-                SetNewsMode(true, "✔ Ready to play!");
+                SetReadyMode(true, "✔ Ready to play!");
                 SetPlayEnabled(true);
                 return;
             }
@@ -279,7 +279,7 @@ public sealed class MainForm : Form
         NavLink donate = null!;
         // donate is declared first so the click lambda can pass the link that Nav returns as the
         // menu anchor.
-        donate = Nav("Donate", "\uEB51", Theme.Amber, () => OpenGetAc(donate));
+        donate = Nav("Donate", "\uEB51", Theme.Amber, () => OpenDonate(donate));
         _donateLink = donate;
         _defenderLink = Nav("Defender exclusion", "\uEA18", Theme.Amber, () => AddDefenderExclusion());
         UpdateDefenderLink();
@@ -336,17 +336,17 @@ public sealed class MainForm : Form
         PlacePlayersSub();
 
         // Game settings opens the game's own graphics config.
-        var launcherSettings = new AzButton
+        var gameSettings = new AzButton
         {
             Text = "Game settings", Glyph = "\uE9E9", GlyphColor = Theme.Sky,
             Bounds = new Rectangle(RightX, 417, RightW, 36)
         };
-        launcherSettings.Click += (_, _) => OpenGameConfig();
-        Controls.Add(launcherSettings);
+        gameSettings.Click += (_, _) => OpenGameConfig();
+        Controls.Add(gameSettings);
 
         _accountList = new AccountList
         {
-            Bounds = new Rectangle(RightX, ServerCard.Bottom + 10, RightW, launcherSettings.Top - 10 - (ServerCard.Bottom + 10)),
+            Bounds = new Rectangle(RightX, ServerCard.Bottom + 10, RightW, gameSettings.Top - 10 - (ServerCard.Bottom + 10)),
             Accounts = _accounts,
             HasCustom = a => File.Exists(AccountIniPath(a)),
             PlayAs = a => { if (_filesVerified) LaunchGame(a); },
@@ -455,7 +455,7 @@ public sealed class MainForm : Form
     // to the site signed in; several → pick which to log in as.
     private string DonateUrl => _settings.BaseUrl + "/?base=main&page=donate";
 
-    private void OpenGetAc(Control anchor)
+    private void OpenDonate(Control anchor)
     {
         if (_accounts.Count == 0) { OpenUrl(DonateUrl); return; }
         if (_accounts.Count == 1) { _ = OpenDonateAsAsync(_accounts[0]); return; }
@@ -601,7 +601,7 @@ public sealed class MainForm : Form
             {
                 SetVerifyState("✔", "All files verified!", "Everything is up to date. You're ready to play!", 1f,
                     $"{results.Count} files checked — all clear", false);
-                SetNewsMode(true, "✔ Files verified — ready to play!");
+                SetReadyMode(true, "✔ Files verified — ready to play!");
                 SetPlayEnabled(true);
                 return;
             }
@@ -705,7 +705,7 @@ public sealed class MainForm : Form
                     avNames = _repairFailures.Exists(f => f.Kind == RepairFailure.RemovedByAntivirus)
                         ? AntivirusHelp.ReportNames() : null,
                     repairSeconds = (long)repairClock.Elapsed.TotalSeconds,
-                    runningProcesses = RunningGameProcesses() is { Length: > 0 } rp2 ? rp2 : null
+                    runningProcesses = RunningGameProcesses() is { Length: > 0 } running ? running : null
                 });
             }
 
@@ -713,7 +713,7 @@ public sealed class MainForm : Form
             {
                 SetVerifyState("✔", "All files verified!", "Everything is up to date. You're ready to play!", 1f,
                     $"{results.Count} checked — {bad.Count} updated", false);
-                SetNewsMode(true, $"✔ {bad.Count} file(s) updated — ready to play!");
+                SetReadyMode(true, $"✔ {bad.Count} file(s) updated — ready to play!");
                 SetPlayEnabled(true);
                 _autoRetries = 0;
             }
@@ -1298,16 +1298,16 @@ public sealed class MainForm : Form
     }
 
     // Ready state: hides the progress parts and turns the main button into Play.
-    private void SetNewsMode(bool on, string readyText)
+    private void SetReadyMode(bool on, string readyText)
     {
         if (InvokeRequired)
         {
-            Invoke(() => SetNewsMode(on, readyText));
+            Invoke(() => SetReadyMode(on, readyText));
             return;
         }
 
         _readyText = readyText;
-        _newsMode = on;
+        _readyMode = on;
         _verifyBar.Visible = !on;
         _verifyPercent.Visible = !on;
         // Leaving ready mode never reveals the footer; SetVerifyState decides its visibility
@@ -1339,7 +1339,7 @@ public sealed class MainForm : Form
             Invoke(() => SetVerifyState(icon, title, detail, fraction, footer, retry, error, retryText, retryAction));
             return;
         }
-        SetNewsMode(false, "");
+        SetReadyMode(false, "");
         int barLeft = _playButton.Left;
         _verifyTitle.Text = title;
         _verifyTitle.ForeColor = error ? Theme.Red : icon == "✔" ? Theme.Green : Color.White;
@@ -1604,7 +1604,7 @@ public sealed class MainForm : Form
             {
                 // The loop polls every 250 ms for up to 30 s (120 checks). It treats the handoff
                 // file's disappearance as the game having read it.
-                for (int waited2 = 0; waited2 < 30000 && File.Exists(handoffPath); waited2 += 250)
+                for (int waited = 0; waited < 30000 && File.Exists(handoffPath); waited += 250)
                     await Task.Delay(250, _lifetimeCts.Token);
 
                 // Keep the account's ini in place for at least MinSwapMs.
@@ -1842,12 +1842,12 @@ public sealed class MainForm : Form
             else y += 8;
             AzButton Act(Rectangle row, string text, Action act)
             {
-                var nb = new AzButton { Text = text, Height = 30 };
-                nb.Width = Math.Max(110, nb.PreferredWidth());
-                nb.Location = new Point(row.Right - nb.Width, row.Y + (row.Height - 30) / 2);
-                nb.Click += (_, _) => act();
-                dlg.Controls.Add(nb);
-                return nb;
+                var button = new AzButton { Text = text, Height = 30 };
+                button.Width = Math.Max(110, button.PreferredWidth());
+                button.Location = new Point(row.Right - button.Width, row.Y + (row.Height - 30) / 2);
+                button.Click += (_, _) => act();
+                dlg.Controls.Add(button);
+                return button;
             }
             var openRow = dlg.AddRow("Open the game folder", ref y, 40);
             Act(openRow, "Open folder", () =>

@@ -60,7 +60,7 @@ public class GameLaunchTests
             Assert.False(PlayEnabledAfterShowMe());
 
             // Ready, then Play pressed: the launcher brought back offers Play again.
-            TestEnv.Call(form, typeof(MainForm), "SetNewsMode", true, "✔ Ready to play!");
+            TestEnv.Call(form, typeof(MainForm), "SetReadyMode", true, "✔ Ready to play!");
             TestEnv.Call(form, typeof(MainForm), "SetPlayEnabled", false);
             Assert.True(PlayEnabledAfterShowMe());
         }
