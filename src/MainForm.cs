@@ -377,7 +377,7 @@ public sealed class MainForm : Form
         _playButton = new PlayButton
         {
             Bounds = new Rectangle(barR, BarTop + 14, playW, 52),
-            Enabled2 = false
+            Clickable = false
         };
         _playButton.Click += (_, _) =>
         {
@@ -1364,7 +1364,7 @@ public sealed class MainForm : Form
         // Every other retry uses the small link.
         _primaryIsRetry = retry && retryText.StartsWith("Update", StringComparison.OrdinalIgnoreCase);
         _playButton.SetMode(_primaryIsRetry ? "Update" : "Play", _primaryIsRetry ? "\uE896" : "\uE768");
-        _playButton.Enabled2 = _primaryIsRetry || _filesVerified;
+        _playButton.Clickable = _primaryIsRetry || _filesVerified;
         _retryLink.Text = retryText + " ›";
         _retryLink.Visible = retry && !_primaryIsRetry;
         if (_retryLink.Visible)
@@ -1402,7 +1402,7 @@ public sealed class MainForm : Form
             Invoke(() => SetPlayEnabled(enabled));
             return;
         }
-        if (!_primaryIsRetry) _playButton.Enabled2 = enabled;
+        if (!_primaryIsRetry) _playButton.Clickable = enabled;
         if (_accountList != null)
         {
             // The account list's play buttons are gated on verification too.

@@ -3,18 +3,18 @@ using System.Drawing.Drawing2D;
 namespace CylaRen;
 
 /// <summary>
-/// Large drawn Play button. Clicks count only while Enabled2 is true.
+/// Large drawn Play button. Clicks count only while Clickable is true.
 /// </summary>
 internal sealed class PlayButton : DrawnControl
 {
-    private bool _enabled2;
+    private bool _clickable;
 
     /// When false the cursor is the blocked sign rather than the hand
-    public bool Enabled2
+    public bool Clickable
     {
-        get => _enabled2;
+        get => _clickable;
         // Sets the cursor at once, so it changes without waiting for the mouse to move.
-        set { _enabled2 = value; Cursor = value ? Cursors.Hand : Cursors.No; Invalidate(); }
+        set { _clickable = value; Cursor = value ? Cursors.Hand : Cursors.No; Invalidate(); }
     }
 
     /// Big label
@@ -33,7 +33,7 @@ internal sealed class PlayButton : DrawnControl
     protected override void OnMouseMove(MouseEventArgs e)
     {
         Mouse = e.Location;
-        Cursor = _enabled2 ? Cursors.Hand : Cursors.No;
+        Cursor = _clickable ? Cursors.Hand : Cursors.No;
         Invalidate();
     }
 
@@ -41,7 +41,7 @@ internal sealed class PlayButton : DrawnControl
     {
         // A click needs a left release inside the bounds. Dragging off the button before release
         // cancels it.
-        if (e.Button == MouseButtons.Left && _enabled2 && ClientRectangle.Contains(e.Location)) OnClick(EventArgs.Empty);
+        if (e.Button == MouseButtons.Left && _clickable && ClientRectangle.Contains(e.Location)) OnClick(EventArgs.Empty);
     }
 
     protected override void OnPaint(PaintEventArgs e)
@@ -50,8 +50,8 @@ internal sealed class PlayButton : DrawnControl
         Theme.Smooth(g);
         var r = new Rectangle(0, 0, Width - 1, Height - 1);
         // A negative Mouse.X means the pointer is not over the button.
-        var hover = _enabled2 && Mouse.X >= 0;
-        if (_enabled2)
+        var hover = _clickable && Mouse.X >= 0;
+        if (_clickable)
         {
             using var path = UiPaint.RoundedRect(r, 12);
             using var br = new LinearGradientBrush(r,
@@ -67,7 +67,7 @@ internal sealed class PlayButton : DrawnControl
             Theme.Card(g, r, 12, Theme.Bg3, Theme.Border);
         }
 
-        var col = _enabled2 ? Color.White : Theme.Text3;
+        var col = _clickable ? Color.White : Theme.Text3;
         using var f = Theme.Heading(21);
         using var fi = Theme.Icon(17);
         var textW = Measure(g, Label, f);
