@@ -5,7 +5,7 @@ using System.IO;
 namespace CylaRen;
 
 /// <summary>
-/// Self-update logic for the launcher executable. Lives apart from <see cref="Form1"/> so the
+/// Self-update logic for the launcher executable. Lives apart from <see cref="MainForm"/> so the
 /// orchestration code (which talks to winforms controls and HTTP) stays separate from the
 /// file plumbing (copy files, swap exe, spawn helper, restart).
 ///
@@ -32,7 +32,7 @@ internal static class LauncherUpdater
 
         // The script writes the new content to the standard name. If the running exe has another
         // name, that old file is deleted afterwards and the desktop shortcut is pointed at the new one.
-        var oldIsStandard = !string.Equals(
+        var oldIsNonStandard = !string.Equals(
             Path.GetFullPath(desiredStandardPath),
             Path.GetFullPath(oldExePath),
             StringComparison.OrdinalIgnoreCase);
@@ -90,7 +90,7 @@ internal static class LauncherUpdater
             ")\n" +
             "\n" +
             "del \"%NEWEXE%\" >nul 2>&1\n" +
-            $"if \"{(oldIsStandard ? "1" : "0")}\"==\"1\" (\n" +
+            $"if \"{(oldIsNonStandard ? "1" : "0")}\"==\"1\" (\n" +
             "    del \"%OLDEXE%\" >nul 2>&1\n" +
             "    powershell -NoProfile -WindowStyle Hidden -Command \"$s=(New-Object -ComObject WScript.Shell).CreateShortcut($env:LNK); $s.TargetPath=$env:TARGET; $s.WorkingDirectory=(Split-Path $env:TARGET); $s.Save()\" >nul 2>&1\n" +
             ")\n" +
