@@ -16,12 +16,12 @@ internal sealed class AccountList : DrawnControl
     public string PlayAllText { get; set; } = "Play all accounts";
     private int _page;
 
-    private const int Top = 34, RowH = 32, FooterH = 30;
+    private const int RowsTop = 34, RowH = 32, FooterH = 30;
     /// <summary>
     /// Never below 1, so page maths cannot divide by zero on a short control. Example: Height 200
     /// gives (200 - 34 - 30 - 4) / 32 = 4 rows.
     /// </summary>
-    private int PerPage => Math.Max(1, (Height - Top - FooterH - 4) / RowH);
+    private int PerPage => Math.Max(1, (Height - RowsTop - FooterH - 4) / RowH);
 
     /// Flip to the page holding an account
     public void ShowAccount(SavedAccount acc)
@@ -82,7 +82,7 @@ internal sealed class AccountList : DrawnControl
             if (i >= Accounts.Count) break;
             var acc = Accounts[i];
             // Rows are 30 px tall on a 32 px pitch, which leaves a 2 px gap between them.
-            var row = new Rectangle(6, Top + k * RowH, Width - 12, FooterH);
+            var row = new Rectangle(6, RowsTop + k * RowH, Width - 12, FooterH);
             var gear = new Rectangle(row.Right - FooterH, row.Y + 3, 24, row.Height - 6);
             // The highlight only counts when playing is allowed. The row background still shows on
             // hover.

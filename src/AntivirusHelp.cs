@@ -201,7 +201,7 @@ internal static class AntivirusHelp
         int x = 20;
         // Links run left to right on the button row, each placed 14 px after the previous one's
         // width.
-        void secondary(string label, Action act)
+        void Link(string label, Action act)
         {
             var link = new TextLink { Text = label, Font = Theme.Px(12.5f), ForeColor = Theme.Sky,
                                       Location = new Point(x, buttons[0].Top + 9) };
@@ -211,11 +211,11 @@ internal static class AntivirusHelp
         }
         // Setting the clipboard can throw when another process holds it; such failures are
         // ignored.
-        secondary("Copy path", () => { try { Clipboard.SetText(gameRoot); } catch { } });
+        Link("Copy path", () => { try { Clipboard.SetText(gameRoot); } catch { } });
         // Quoted so a path containing spaces reaches explorer as one argument.
-        secondary("Open folder", () => { try { Process.Start(new ProcessStartInfo("explorer.exe", "\"" + gameRoot + "\"") { UseShellExecute = true }); } catch { } });
+        Link("Open folder", () => { try { Process.Start(new ProcessStartInfo("explorer.exe", "\"" + gameRoot + "\"") { UseShellExecute = true }); } catch { } });
         if (hasDefender)
-            secondary("Windows Security", () => { try { Process.Start(new ProcessStartInfo("windowsdefender://threat") { UseShellExecute = true }); } catch { } });
+            Link("Windows Security", () => { try { Process.Start(new ProcessStartInfo("windowsdefender://threat") { UseShellExecute = true }); } catch { } });
 
         form.ShowFor(owner);
         // True only when the first button finished its work; closing any other way returns false.

@@ -115,22 +115,22 @@ internal static class CrashHelp
         }
         if (missing.Count == 0) return;
 
-        var list2 = string.Join(", ", missing);
+        var missingNames = string.Join(", ", missing);
         // Prefix match on the missing names: "d3dx9_31.dll" hits both "d3d" and "d3dx", but counts
         // once. One name can still add both the DirectX and Visual C++ findings, and each shows
         // the whole missing list.
         bool any(string[] parts) => missing.Any(x => parts.Any(p => x.StartsWith(p, StringComparison.OrdinalIgnoreCase)));
         if (any(new[] { "d3d", "dinput", "dsound", "d3dx" }))
-            list.Add(new("directx", $"DirectX files are missing: {list2}",
+            list.Add(new("directx", $"DirectX files are missing: {missingNames}",
                 "Install the DirectX End-User Runtime (the June 2010 package, safe on Windows 10/11), restart your PC, then try again.",
                 "Download DirectX", DirectXUrl));
         if (any(new[] { "msvc", "vcruntime", "mfc" }))
-            list.Add(new("vcredist", $"Visual C++ files are missing: {list2}",
+            list.Add(new("vcredist", $"Visual C++ files are missing: {missingNames}",
                 "Install the Microsoft Visual C++ Redistributable (x86 - the 32-bit one, even on 64-bit Windows), then try again.",
                 "Download Visual C++ (x86)", VcRedistUrl));
         // The generic finding is added only when neither runtime finding explains the gap.
         if (!list.Any(f => f.Key is "directx" or "vcredist"))
-            list.Add(new("dll", $"Files are missing: {list2}",
+            list.Add(new("dll", $"Files are missing: {missingNames}",
                 "Your antivirus may have removed them. Click Game settings > Verify files, then try again."));
     }
 

@@ -190,17 +190,17 @@ internal sealed class LauncherSettings
     /// <summary>URL for one file in <c>LIST</c> under <paramref name="folder"/> (relative to site, or absolute if folder starts with http:// or https://).</summary>
     public string FileUrl(string folder, string relativePath)
     {
-        string bases;
+        string root;
         // Absolute folders bypass BaseUrl, so files can come from another server.
         if (folder.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
             folder.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-            bases = folder.TrimEnd('/');
+            root = folder.TrimEnd('/');
         else
-            bases = BaseUrl + "/" + folder.Trim('/');
+            root = BaseUrl + "/" + folder.Trim('/');
         // Backslashes become '/', each segment is percent-escaped, and the escaped separators are
         // put back. For example "data\my file.pak" becomes "data/my%20file.pak".
         var tail = Uri.EscapeDataString(relativePath.Replace('\\', '/')).Replace("%2F", "/");
-        return bases + "/" + tail;
+        return root + "/" + tail;
     }
 
     /// <summary>Writes the current settings as a template to the INI, so the folder has something explicit next to the exe.</summary>
