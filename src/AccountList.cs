@@ -58,8 +58,8 @@ internal sealed class AccountList : DrawnControl
             var up = new Rectangle(down.Left - 22, 9, 20, 20);
             var canUp = _page > 0;
             var canDown = _page < pages - 1;
-            Draw(g, "\uE76B", ic, up, canUp ? (Over(up) ? Color.White : Theme.Text2) : Theme.Border2, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-            Draw(g, "\uE76C", ic, down, canDown ? (Over(down) ? Color.White : Theme.Text2) : Theme.Border2, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            Draw(g, Theme.GLeft, ic, up, canUp ? (Over(up) ? Color.White : Theme.Text2) : Theme.Border2, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            Draw(g, Theme.GRight, ic, down, canDown ? (Over(down) ? Color.White : Theme.Text2) : Theme.Border2, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             // An arrow that cannot move is drawn dim and gets no hit area.
             if (canUp) Hits.Add((up, () => { _page--; Invalidate(); }));
             if (canDown) Hits.Add((down, () => { _page++; Invalidate(); }));
@@ -90,7 +90,7 @@ internal sealed class AccountList : DrawnControl
             if (Over(row))
                 Theme.Card(g, row, 8, Theme.Bg3, hover && !Over(gear) ? Color.FromArgb(70, Theme.AzureHi) : Theme.Bg3);
             // account type icon
-            Draw(g, "\uE77B", iconF, new Rectangle(row.X + 8, row.Y, 18, row.Height),
+            Draw(g, Theme.GUser, iconF, new Rectangle(row.X + 8, row.Y, 18, row.Height),
                  hover ? Theme.Sky : Theme.Text3, TextFormatFlags.VerticalCenter);
             var gearX = gear.X - 52;
             Draw(g, acc.Name, nameF,
@@ -106,7 +106,7 @@ internal sealed class AccountList : DrawnControl
                  ? (hover && !Over(gear) ? Color.White : Theme.Sky) : Theme.Text3,
                  TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             var isCustom = HasCustom(acc);
-            Draw(g, "\uE9E9", iconF, gear,
+            Draw(g, Theme.GSliders, iconF, gear,
                  Over(gear) ? Color.White : (isCustom ? Theme.Sky : Theme.Text3), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             if (PlayAs != null) Hits.Add((row, () => PlayAs(acc)));
             // The gear lies inside the row rectangle, so both entries cover a click on it.

@@ -20,7 +20,7 @@ internal sealed class AddAccountForm : AzDialog
     private readonly AzButton _save;
 
     public AddAccountForm(ServerClient client, string authUrl)
-        : base("Add account", "\uE77B", Theme.Sky, width: 380)
+        : base("Add account", Theme.GUser, Theme.Sky, width: 380)
     {
         _client = client;
         _authUrl = authUrl;

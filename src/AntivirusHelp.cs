@@ -161,7 +161,7 @@ internal static class AntivirusHelp
         sb.Append("\nThen click Retry. The launcher only downloads what's missing.");
 
         // Fixed size: longer text scrolls.
-        using var form = new AzDialog("Blocked by antivirus", "\uEA18", Theme.Amber, width: 560);
+        using var form = new AzDialog("Blocked by antivirus", Theme.GShield, Theme.Amber, width: 560);
         var box = new TextBox
         {
             Multiline = true,

@@ -43,7 +43,7 @@ internal class AzDialog : Form
         // The height is provisional; AddButtons resizes it to fit the content.
         ClientSize = new Size(width, 200);
 
-        _close = new NavLink { Glyph = "\uE8BB", IconOnly = true, Size = new Size(28, 28) };
+        _close = new NavLink { Glyph = Theme.GClose, IconOnly = true, Size = new Size(28, 28) };
         _close.Location = new Point(width - _close.Width - 14, 18);
         _close.Click += (_, _) => { DialogResult = DialogResult.Cancel; Close(); };
         Controls.Add(_close);

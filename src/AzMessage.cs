@@ -28,10 +28,10 @@ internal sealed class AzMessage : AzDialog
     /// </summary>
     public static string Glyph(AzKind k) => k switch
     {
-        AzKind.Warning => "\uE7BA",
-        AzKind.Error => "\uEA39",
-        AzKind.Success => "\uE73E",
-        _ => "\uE946",
+        AzKind.Warning => Theme.GWarn,
+        AzKind.Error => Theme.GError,
+        AzKind.Success => Theme.GCheck,
+        _ => Theme.GInfo,
     };
 
     public static Color Accent(AzKind k) => k switch

@@ -276,7 +276,7 @@ internal static class CrashHelp
         if (crash != null) foreach (var pr in crash.GetType().GetProperties()) details.Append(pr.Name).Append(": ").Append(pr.GetValue(crash)).Append('\n');
         foreach (var f in findings) details.Append("- ").Append(f.Key).Append(": ").Append(f.Title).Append('\n');
 
-        var form = new AzDialog("Game closed", "\uE7BA", Theme.Amber, 580);
+        var form = new AzDialog("Game closed", Theme.GWarn, Theme.Amber, 580);
         try
         {
             // Scrollable text so a long list still fits the screen on small/high-DPI monitors

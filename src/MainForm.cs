@@ -273,22 +273,22 @@ public sealed class MainForm : Form
             x += link.Width + 2;
             return link;
         }
-        Nav("Discord", "\uE8BD", Color.FromArgb(139, 156, 255), () => OpenUrl(_settings.DiscordUrl)).IconImage
+        Nav("Discord", Theme.GChat, Color.FromArgb(139, 156, 255), () => OpenUrl(_settings.DiscordUrl)).IconImage
             = LoadEmbedded("discord@2x.png");
-        Nav("Vote", "\uE73A", Theme.Sky, () => OpenUrl(_settings.VoteUrl));
+        Nav("Vote", Theme.GVote, Theme.Sky, () => OpenUrl(_settings.VoteUrl));
         NavLink donate = null!;
         // donate is declared first so the click lambda can pass the link that Nav returns as the
         // menu anchor.
-        donate = Nav("Donate", "\uEB51", Theme.Amber, () => OpenDonate(donate));
+        donate = Nav("Donate", Theme.GHeart, Theme.Amber, () => OpenDonate(donate));
         _donateLink = donate;
-        _defenderLink = Nav("Defender exclusion", "\uEA18", Theme.Amber, () => AddDefenderExclusion());
+        _defenderLink = Nav("Defender exclusion", Theme.GShield, Theme.Amber, () => AddDefenderExclusion());
         UpdateDefenderLink();
 
         // Close, minimize and settings, placed right to left.
         int hx = 708;
         // Starting at 708 with 30-px buttons and 6-px gaps puts close at 678, minimize at 642 and
         // settings at 606.
-        foreach (var (glyph, act) in new (string, Action)[] { ("\uE8BB", Close), ("\uE921", () => WindowState = FormWindowState.Minimized), ("\uE713", OpenLauncherSettings) })
+        foreach (var (glyph, act) in new (string, Action)[] { (Theme.GClose, Close), (Theme.GMin, () => WindowState = FormWindowState.Minimized), (Theme.GSettings, OpenLauncherSettings) })
         {
             var btn = new NavLink { Glyph = glyph, IconOnly = true, Size = new Size(30, 30) };
             hx -= btn.Width;
@@ -338,7 +338,7 @@ public sealed class MainForm : Form
         // Game settings opens the game's own graphics config.
         var gameSettings = new AzButton
         {
-            Text = "Game settings", Glyph = "\uE9E9", GlyphColor = Theme.Sky,
+            Text = "Game settings", Glyph = Theme.GSliders, GlyphColor = Theme.Sky,
             Bounds = new Rectangle(RightX, 417, RightW, 36)
         };
         gameSettings.Click += (_, _) => OpenGameConfig();
@@ -1317,7 +1317,7 @@ public sealed class MainForm : Form
 
         _retryLink.Visible = false;
         _primaryIsRetry = false;
-        _playButton.SetMode("Play", "\uE768");
+        _playButton.SetMode("Play", Theme.GPlay);
         var readyNote = readyText.TrimStart('✔', ' ');
         // Two tiers: the ready line in the title, the note in the detail slot.
         _verifyDetail.Text = readyNote.Length > 0 ? readyNote : "All files are up to date.";
@@ -1363,7 +1363,7 @@ public sealed class MainForm : Form
         // The big button turns into Update only for retry actions whose text starts with "Update".
         // Every other retry uses the small link.
         _primaryIsRetry = retry && retryText.StartsWith("Update", StringComparison.OrdinalIgnoreCase);
-        _playButton.SetMode(_primaryIsRetry ? "Update" : "Play", _primaryIsRetry ? "\uE896" : "\uE768");
+        _playButton.SetMode(_primaryIsRetry ? "Update" : "Play", _primaryIsRetry ? Theme.GDownload : Theme.GPlay);
         _playButton.Clickable = _primaryIsRetry || _filesVerified;
         _retryLink.Text = retryText + " ›";
         _retryLink.Visible = retry && !_primaryIsRetry;
@@ -1824,7 +1824,7 @@ public sealed class MainForm : Form
 
     private void OpenLauncherSettings()
     {
-        var dlg = new AzDialog("Launcher settings", "\uE713", Theme.Sky, 440);
+        var dlg = new AzDialog("Launcher settings", Theme.GSettings, Theme.Sky, 440);
         try
         {
             int y = 68;

@@ -20,7 +20,7 @@ internal sealed class PlayButton : DrawnControl
     /// Big label
     public string Label { get; set; } = "Play";
     /// Icon font glyph in front of the label
-    public string Glyph { get; set; } = "\uE768";
+    public string Glyph { get; set; } = Theme.GPlay;
 
     /// Change the big label and glyph in one repaint
     public void SetMode(string label, string glyph)
@@ -75,7 +75,7 @@ internal sealed class PlayButton : DrawnControl
         // 300 and textW 100 give x = 86.
         var x = (Width - textW - 28) / 2;
         // Only the default glyph swaps on hover. A glyph set through SetMode stays as it is.
-        Draw(g, hover && Glyph == "\uE768" ? "\uF5B0" : Glyph, fi,
+        Draw(g, hover && Glyph == Theme.GPlay ? "\uF5B0" : Glyph, fi,
              new Rectangle(x, 0, 22, Height), col, TextFormatFlags.VerticalCenter);
         Draw(g, Label, f, new Rectangle(x + 28, 0, textW + 4, Height - 2), col,
              TextFormatFlags.VerticalCenter);
