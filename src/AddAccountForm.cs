@@ -27,18 +27,18 @@ internal sealed class AddAccountForm : AzDialog
         _user.MaxLength = 13;
         _pass.MaxLength = 64;
 
-        int w = ClientSize.Width - 40, y = 70;
+        int w = ClientSize.Width - Pad * 2, y = 70;
         AddCaption("Username", ref y);
-        _user.SetBounds(20, y, w, 30);
+        _user.SetBounds(Pad, y, w, 30);
         Controls.Add(_user);
         y += 40;
         AddCaption("Password", ref y);
-        _pass.SetBounds(20, y, w, 30);
+        _pass.SetBounds(Pad, y, w, 30);
         Controls.Add(_pass);
         y += 40;
         AddText("Your password is checked once and never saved. This PC gets a key you can remove any time.",
             ref y, Theme.Text3, 12f, gap: 6);
-        _error.SetBounds(20, y, w, 20);
+        _error.SetBounds(Pad, y, w, 20);
         Controls.Add(_error);
         y += 22;
 

@@ -198,7 +198,7 @@ internal static class AntivirusHelp
         };
         buttons[1].Click += (_, _) => form.Close();
 
-        int x = 20;
+        int x = AzDialog.Pad;
         // Links run left to right on the button row, each placed 14 px after the previous one's
         // width.
         void Link(string label, Action act)

@@ -10,7 +10,7 @@ internal sealed class AzMessage : AzDialog
     private AzMessage(string title, string text, AzKind kind, string[] buttons)
         : base(title, Glyph(kind), Accent(kind), 440)
     {
-        int y = AzDialog.HeaderH + 2;
+        int y = HeaderH + 2;
         AddText(text, ref y, Theme.Text, 13.5f, 6);
         // An empty button list still gets a single OK button.
         var btns = AddButtons(y, buttons.Length == 0 ? new[] { "OK" } : buttons);

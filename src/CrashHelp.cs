@@ -297,7 +297,7 @@ internal static class CrashHelp
             btns[1].Click += (_, _) => form.Close();
 
             // Link row next to the buttons: the right download link for whatever was found, plus copy/Discord
-            var x = 20;
+            var x = AzDialog.Pad;
             // Links are placed left to right. x grows by each link's width plus a 14 px gap.
             void Link(string label, Action act)
             {

@@ -54,7 +54,7 @@ internal sealed class GameSettingsForm : AzDialog
             DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Theme.Bg3, ForeColor = Theme.Text,
             Font = Theme.Px(13), Bounds = new Rectangle(Pad, y, w, 28), MaxDropDownItems = 12,
         };
-        _preset.Items.AddRange(Presets.Select(p => (object)p.label).ToArray());
+        _preset.Items.AddRange(Presets.Select(p => p.label).ToArray());
         _preset.Items.Add("Custom");
         Controls.Add(_preset);
         y += 38;
@@ -220,7 +220,7 @@ internal sealed class GameSettingsForm : AzDialog
         Controls.Add(new Label
         {
             Text = text.ToUpperInvariant(), Font = Theme.Px(11.5f, FontStyle.Bold), ForeColor = Theme.Sky,
-            BackColor = Color.Transparent, AutoSize = true, Location = new Point(20, y),
+            BackColor = Color.Transparent, AutoSize = true, Location = new Point(Pad, y),
         });
         y += 24;
     }

@@ -891,7 +891,7 @@ public sealed class MainForm : Form
 
         // One file: optional chunk patch from the old copy, then up to 3 download
         // attempts over all sources (further attempts only after download failures).
-        async Task<bool> RepairOneAsync(int i, ManifestEntry entry, System.IProgress<DownloadProgress>? dlProgress)
+        async Task<bool> RepairOneAsync(int i, ManifestEntry entry, IProgress<DownloadProgress>? dlProgress)
         {
             ct.ThrowIfCancellationRequested();
             string dest = Path.Combine(_gameRoot, entry.RelativePath.Replace('/', Path.DirectorySeparatorChar));
@@ -1125,7 +1125,7 @@ public sealed class MainForm : Form
     }
 
     private async Task<RepairFailure> DownloadAndVerifyAsync(FileVerifier verifier, ManifestEntry entry, string url, string destPath,
-        System.IProgress<DownloadProgress> progress, CancellationToken ct)
+        IProgress<DownloadProgress> progress, CancellationToken ct)
     {
         // When the download fails, a write test next to the file decides whether an antivirus is
         // blocking the folder or the transfer itself failed.

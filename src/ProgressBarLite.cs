@@ -25,7 +25,7 @@ internal sealed class ProgressBarLite : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        g.SmoothingMode = SmoothingMode.AntiAlias;
         var r = new Rectangle(0, 0, Width - 1, Height - 1);
         // A radius of half the height gives round ends. Example: Height 10 gives radius 5.
         using var track = UiPaint.RoundedRect(r, Height / 2);
