@@ -461,10 +461,7 @@ public sealed class MainForm : Form
         if (_accounts.Count == 1) { _ = OpenDonateAsAsync(_accounts[0]); return; }
         var menu = new ContextMenuStrip { Renderer = new DarkMenuRenderer(), Font = Theme.Px(13), ShowImageMargin = false };
         foreach (var acc in _accounts)
-        {
-            var picked = acc;
-            menu.Items.Add(acc.Name, null, (_, _) => _ = OpenDonateAsAsync(picked));
-        }
+            menu.Items.Add(acc.Name, null, (_, _) => _ = OpenDonateAsAsync(acc));
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Other account (log in on the site)", null, (_, _) => OpenUrl(DonateUrl));
         // Disposal is queued to after the current message, so the menu is not torn down inside its
